@@ -141,8 +141,8 @@ public class AudioManager : SingletonMono<AudioManager>, IMessageUnit
 
         switch (gm.CurrentRoundType)
         {
-            case RoundType.Scratching:
-            case RoundType.Carving:
+            case RoundType.CollectJewelry:
+            case RoundType.BuyStones:
                 CrossFadeToBGM(_level01BGM, loop: true, key: "Level01");
                 break;
             case RoundType.ProcessStones:
@@ -264,8 +264,8 @@ public class AudioManager : SingletonMono<AudioManager>, IMessageUnit
 
             switch (roundMsg.roundType)
             {
-                case RoundType.Scratching:
-                case RoundType.Carving:
+                case RoundType.CollectJewelry:
+                case RoundType.BuyStones:
                     CrossFadeToBGM(_level01BGM, loop: true, key: "Level01");
                     break;
                 case RoundType.ProcessStones:

@@ -244,8 +244,8 @@ public class CustomerVisitManager : MonoBehaviour, IMessageUnit, IMessageHandler
 
             string msg = $"有顾客对你的「{offer.item.displayName}」很感兴趣，愿意出价 <size=130%><b><color=#FF8300>{offer.price} 金币</color></b></size> 购买，要接受吗？";
             dialog.Setup(msg,
-                onYes: () => accepted = true,
-                onNo: () => rejected = true);
+                onConfirm: () => accepted = true,
+                onCancel: () => rejected = true);
 
             JadeJewelry highlighted = null;
             if (_displayGenerator != null &&

@@ -151,7 +151,7 @@ public class GameManager : SingletonMono<GameManager>, IMessageUnit, IMessageHan
             var item = new JewelryItemData
             {
                 layers = shape.LayerData,
-                type = jewelry != null ? jewelry.Type : JadeJewelry.JewelryType.Pendant,
+                type = jewelry != null ? jewelry.Type : JadeJewelry.JewelryType.无事牌,
                 displayName = jewelry != null ? jewelry.JewelryName : "成品",
                 sellPrice = jewelry != null ? jewelry.SellPrice : 0f,
                 processedDay = _currentDay,

@@ -240,7 +240,7 @@ public class JadeWindowAnalyzer : MonoBehaviour
             sr.sortingOrder = 32767;
         }
 
-        var color = entry.layout.LayoutType == LayoutType.Crack ? _crackColor : _revealedColor;
+        var color = entry.layout.LayoutType == JadeLayoutType.Crack ? _crackColor : _revealedColor;
 
         var spriteRenderer = go.GetComponentInChildren<SpriteRenderer>();
         if (spriteRenderer != null)

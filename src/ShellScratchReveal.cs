@@ -516,7 +516,7 @@ public class ShellScratchReveal : MonoBehaviour
                         switch (layout.LayoutType)
                         {
                             case JadeLayoutType.Crack:
-                                if (layout.CrackSizeValue == JadeLayout.CrackSize.Small)
+                                if (layout.CrackSizeValue == CrackSize.SmallCrack)
                                     _blockStats[blockIdx].smallCrackCount++;
                                 else
                                     _blockStats[blockIdx].bigCrackCount++;
@@ -576,7 +576,7 @@ public class ShellScratchReveal : MonoBehaviour
         {
             foreach (CrackPointRef r in refs)
             {
-                if (r.Layout.CrackSizeValue == JadeLayout.CrackSize.Small)
+                if (r.Layout.CrackSizeValue == CrackSize.SmallCrack)
                     _revealedSmallCrackPoints.Add(r);
                 else
                     _revealedBigCrackPoints.Add(r);
