@@ -89,6 +89,13 @@ public class DataManager : SingletonMono<DataManager>, IMessageUnit, IMessageHan
     /// </summary>
     public void SaveGameData()
     {
+        if (SaveManager.Instance == null)
+            return;
+
+        if (debugMode)
+            SaveManager.Instance.SaveGameData(currentData, System.IO.Path.Combine(Application.dataPath, debugSavePath));
+        else
+            SaveManager.Instance.SaveGameData(currentData);
     }
 
     // ==================== 调试模式 API ====================

@@ -605,6 +605,19 @@ public class JadeShape : MonoBehaviour
     // ------------------------------------------------------------------ //
 
     /// <summary>
+    /// 烘焙采样点到 _sampledPoints（编辑器用）。
+    /// 优先从 Shape Sprite 的 alpha 通道采样，Sprite 采不到点时改用碰撞体采样。
+    /// </summary>
+    [ContextMenu("烘焙采样点")]
+    public void BakeSampledPoints()
+    {
+        var sr = GetComponent<SpriteRenderer>();
+        _sampledPoints = sr != null && sr.sprite != null ? SampleShapePoints(sr.sprite, SAMPLING_DIAMETER) : null;
+        if (_sampledPoints == null || _sampledPoints.Count == 0)
+            _sampledPoints = SampleColliderPoints(HitCollider, SAMPLING_DIAMETER);
+    }
+
+    /// <summary>
     /// 从碰撞体的包围盒内按固定直径采样出低重复度的采样点。
     /// </summary>
     private List<Vector2> SampleColliderPoints(Collider2D collider, float diameter)
