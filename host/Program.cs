@@ -76,7 +76,10 @@ public static class Program
         {
             return false;
         }
+        string scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
         StandIn.RunFrame(Frame);
+        // A scene loaded at the end of that frame starts in the next one, before the next command.
+        if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != scene) StandIn.RunFrame(Frame);
         return true;
     }
 

@@ -818,7 +818,7 @@ public class JadeShape : MonoBehaviour
                     stats.zhongShuiCoeff = boCoeff;
                 else if (stats.nuoCount > 0)
                     stats.zhongShuiCoeff = nuoCoeff;
-                else
+                else if (stats.douCount > 0)
                     stats.zhongShuiCoeff = douCoeff;
 
                 // 计算区域颜色基数

@@ -210,6 +210,9 @@ public class JadeiteRough : MonoBehaviour
             {
                 if (Application.isPlaying)
                 {
+                    // Destroy waits for the end of the frame; detaching first keeps the old layers
+                    // out of this Generate's price.
+                    _generatedObjects[i].transform.SetParent(null, false);
                     Destroy(_generatedObjects[i]);
                 }
                 else

@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -25,6 +26,10 @@ public static class World
     public static string Fresh()
     {
         StandIn.Reset();
+        // As in a new process: no singleton is left marked as quitting by an earlier test's quit.
+        foreach (var t in typeof(GameManager).Assembly.GetTypes())
+            if (t.BaseType is { IsGenericType: true } b && b.GetGenericTypeDefinition() == typeof(SingletonMono<>))
+                b.GetField("s_applicationIsQuitting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         string dir = Path.Combine(Path.GetTempPath(), "JadeGameTests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Application.persistentDataPath = dir;
