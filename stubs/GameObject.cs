@@ -11,7 +11,6 @@ namespace UnityEngine
         internal bool _activeSelf = true;
         internal bool _isAsset;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
 
@@ -26,7 +25,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)_components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
 
         public bool activeInHierarchy
@@ -84,7 +82,6 @@ namespace UnityEngine
 
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject.transform;
-        public string tag => _gameObject.tag;
 
         public override string name
         {
@@ -92,15 +89,7 @@ namespace UnityEngine
             set => _gameObject.name = value;
         }
 
-        public bool CompareTag(string t) => _gameObject.tag == t;
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
@@ -165,12 +154,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null) routine.done = true;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (var co in StandIn.s_coroutines)
-                if (co.owner == this) co.done = true;
         }
     }
 

@@ -35,12 +35,6 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value.x, value.y, value.z);
-        }
-
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
@@ -80,13 +74,6 @@ namespace UnityEngine
         }
 
         public int GetSiblingIndex() => _parent == null ? StandIn.Roots().IndexOf(this) : _parent._children.IndexOf(this);
-
-        public void SetSiblingIndex(int index)
-        {
-            if (_parent == null) return;
-            _parent._children.Remove(this);
-            _parent._children.Insert(System.Math.Clamp(index, 0, _parent._children.Count), this);
-        }
     }
 
     public class RectTransform : Transform

@@ -82,15 +82,6 @@ public class WorkshopTests
     static string[] Playing() => World.Find<AudioManager>().GetComponentsInChildren<AudioSource>()
         .Where(a => a.isPlaying).Select(a => a.clip.name).ToArray();
 
-    static string Heard(Action act)
-    {
-        var console = Console.Out;
-        var heard = new StringWriter();
-        Console.SetOut(heard);
-        try { act(); }
-        finally { Console.SetOut(console); }
-        return heard.ToString();
-    }
 
     [Fact]
     public void MusicFollowsSceneRoundAndEndingAndTheScratchSoundLoopsUntilRelease()
@@ -98,7 +89,7 @@ public class WorkshopTests
         World.Load("StartScene");
         World.Frames();
         Assert.Equal(new[] { "MainMenu_LP" }, Playing());
-        Assert.Contains("PlayOneShot StartGame", Heard(() => World.Click("Start")));
+        Assert.Contains("PlayOneShot StartGame", FlowTests.Capture(() => World.Click("Start")));
         World.Frames(2);
         Assert.Equal(new[] { "Level01_LP" }, Playing());
 
