@@ -111,8 +111,8 @@ public static class Scenes
         // 工坊里的三块原石
         var stones = new GameObject("Stones").transform;
         var brush = BrushTextureGenerator.Generate(BrushTextureGenerator.BrushShape.SoftCircle);
-        var rise = FloatTextPrefab("RiseText");
-        var fall = FloatTextPrefab("FallText");
+        var rise = FloatTextPrefab("RiseText", "涨");
+        var fall = FloatTextPrefab("FallText", "跌");
         for (int i = 0; i < StoneCount; i++)
             Stone($"Stone{i + 1}", stones, (i - 1) * StoneSpacing, config, 11 * (i + 1), brush, rise, fall);
     }
@@ -255,10 +255,10 @@ public static class Scenes
         return prefab;
     }
 
-    static GameObject FloatTextPrefab(string name)
+    static GameObject FloatTextPrefab(string name, string text)
     {
         var prefab = StandIn.CreatePrefab(name);
-        prefab.AddComponent<TextMeshPro>();
+        prefab.AddComponent<TextMeshPro>().text = text;
         prefab.AddComponent<FloatText3D>();
         return prefab;
     }

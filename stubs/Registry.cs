@@ -6,7 +6,10 @@ namespace Microsoft.Win32
 {
     public static class Registry
     {
+        /// <summary>Starts with the keys that Windows gives every user (no values): the Run key.</summary>
         public static readonly RegistryKey CurrentUser = new RegistryKey(new RegistryKey.Node(), true);
+
+        static Registry() => CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true);
     }
 
     /// <summary>

@@ -289,13 +289,11 @@ public class PublicCallsTests
     [Fact]
     public void AutoStartAndRunAsAdminWriteTheirRegistryValues()
     {
-        Assert.False(WindowsAutoStart.SetAutoStart(true));
-        var run = CurrentUser.CreateSubKey(RunKey, true);
         try
         {
             Assert.True(WindowsAutoStart.SetAutoStart(true));
             Assert.True(WindowsAutoStart.IsAutoStartEnabled());
-            Assert.Equal($"\"{Exe}\"", (string)run.GetValue("MeowMyCrop"));
+            Assert.Equal($"\"{Exe}\"", (string)CurrentUser.OpenSubKey(RunKey, false).GetValue("MeowMyCrop"));
             Assert.True(WindowsAutoStart.SetAutoStart(false));
             Assert.False(WindowsAutoStart.IsAutoStartEnabled());
 
@@ -308,7 +306,7 @@ public class PublicCallsTests
         }
         finally
         {
-            run.DeleteValue("MeowMyCrop", false);
+            CurrentUser.OpenSubKey(RunKey, true).DeleteValue("MeowMyCrop", false);
             CurrentUser.CreateSubKey(LayersKey, true).DeleteValue(Exe, false);
         }
     }

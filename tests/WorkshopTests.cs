@@ -51,6 +51,7 @@ public class WorkshopTests
         foreach (float y in new[] { -0.6f, 0f, 0.6f }) ScratchRow(stone, y);
         Assert.True(shell.OpenedRatio > opened);
         Assert.True(Markers(stone) > 0);
+        Assert.Equal("涨", World.Text("RiseText(Clone)"));
 
         World.Key(KeyCode.Escape);
         Assert.Equal(size, Camera.main.orthographicSize);
