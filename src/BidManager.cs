@@ -95,18 +95,15 @@ public class BidManager : MonoBehaviour, IMessageUnit
 
         // 找到当前最高已超越但未评估的检查点
         int highestNewIndex = -1;
-        // Only the highest newly passed index is marked. Lower ones passed in the same jump stay
-        // unmarked and can each be evaluated on later updates.
+        // Every newly passed index is marked, so lower ones passed in the same jump give no later
+        // offers. They are marked before the chance roll, so a failed roll uses them up.
         for (int i = 0; i < checkpoints.Length; i++)
         {
-            if (ratio >= checkpoints[i] && !_evaluatedCheckpoints.Contains(i))
+            if (ratio >= checkpoints[i] && _evaluatedCheckpoints.Add(i))
                 highestNewIndex = i;
         }
 
         if (highestNewIndex < 0) return;
-
-        // The checkpoint is marked before the chance roll, so a failed roll uses it up.
-        _evaluatedCheckpoints.Add(highestNewIndex);
 
         // 概率判定
         if (Random.value > config.BidChancePerCheckpoint) return;

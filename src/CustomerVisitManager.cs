@@ -267,6 +267,10 @@ public class CustomerVisitManager : MonoBehaviour, IMessageUnit, IMessageHandler
             if (_dialogDismissed)
                 continue;
 
+            // A day change while the dialog was open has already dropped this offer.
+            if (_customerQueue.Count == 0)
+                break;
+
             _customerQueue.RemoveAt(0);
             SetRemainingVisits(_remainingVisitsToday - 1);
 

@@ -53,8 +53,8 @@ public class DragSystem : MonoBehaviour, IMessageUnit, IMessageHandler
             return;
         }
         
-        // ① UI 已经吃掉点击 → 直接返回
-        if (EventSystem.current != null && EventSystem.current.IsPointerOverGameObject())
+        // ① UI 已经吃掉点击 → 直接返回（拖动中不返回，松开检查仍要执行）
+        if (_dragTarget == null && EventSystem.current != null && EventSystem.current.IsPointerOverGameObject())
             return;
 
         // ② 正在拖物体，持续跟随鼠标

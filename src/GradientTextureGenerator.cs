@@ -133,8 +133,8 @@ public static class GradientTextureGenerator
     {
         Gradient gradient = new Gradient();
 
-        // 随机颜色关键点数量
-        int colorKeyCount = UnityEngine.Random.Range(config.minColorKeys, config.maxColorKeys + 1);
+        // 随机颜色关键点数量（最多 6 个，留出起点和终点，Unity Gradient 最多 8 个颜色关键点）
+        int colorKeyCount = Mathf.Min(UnityEngine.Random.Range(config.minColorKeys, config.maxColorKeys + 1), 6);
 
         // 生成颜色关键点
         GradientColorKey[] colorKeys = new GradientColorKey[colorKeyCount];
@@ -156,7 +156,7 @@ public static class GradientTextureGenerator
         Array.Sort(colorKeys, (a, b) => a.time.CompareTo(b.time));
 
         // Random times almost never hit 0 or 1 exactly, so endpoint keys are usually added, giving
-        // up to maxColorKeys + 2 keys in total. Unity Gradient keeps at most 8 color keys.
+        // up to 8 keys in total, the most a Unity Gradient keeps.
         bool hasStart = colorKeys.Any(k => Mathf.Approximately(k.time, 0f));
         bool hasEnd = colorKeys.Any(k => Mathf.Approximately(k.time, 1f));
 

@@ -57,7 +57,14 @@ public class JadeGradientApplier : MonoBehaviour
             return;
         }
 
-        // 生成纹理
+        // 生成纹理（先销毁上一张，避免重复生成时泄漏）
+        if (currentTexture != null)
+        {
+            if (Application.isPlaying)
+                Destroy(currentTexture);
+            else
+                DestroyImmediate(currentTexture);
+        }
         currentTexture = GradientTextureGenerator.GenerateRandomGradientTexture(config);
 
         // 应用到材质

@@ -50,10 +50,14 @@ public class JadeWindowAnalyzer : MonoBehaviour
     // 全局共享的动态圆形 Sprite（延迟创建，场景内复用单例）
     private static Sprite _cachedCircleSprite;
 
+    // 存活的分析器数量：最后一个销毁时才释放共享 Sprite
+    private static int _liveCount;
+
     #region 生命周期
 
     private void Awake()
     {
+        _liveCount++;
         ResolveReferences();
         SubscribeToGeneration();
     }
@@ -63,7 +67,8 @@ public class JadeWindowAnalyzer : MonoBehaviour
         // 防止 JadeiteRough.OnGenerated 时序问题：如果没订阅到有效事件或组件已就绪
         if (!_initialized && _jadeiteRough != null && _jadeiteRough.GeneratedCount > 0)
         {
-            TryBuildIndex();
+            // Generation finished before Awake subscribed, so the scratch event is subscribed here.
+            OnJadeiteGenerated();
         }
     }
 
@@ -73,16 +78,18 @@ public class JadeWindowAnalyzer : MonoBehaviour
         UnsubscribeFromScratch();
         CleanupIndicators();
 
-        // The circle sprite is static and shared, but the first analyzer destroyed clears it for
-        // every instance; the next indicator creates a new one.
-        if (_cachedCircleSprite != null)
+        // The circle sprite is static and shared, so only the last analyzer destroyed frees it
+        // and its texture; the next indicator creates a new one.
+        if (--_liveCount == 0 && _cachedCircleSprite != null)
         {
             if (Application.isPlaying)
             {
+                Destroy(_cachedCircleSprite.texture);
                 Destroy(_cachedCircleSprite);
             }
             else
             {
+                DestroyImmediate(_cachedCircleSprite.texture);
                 DestroyImmediate(_cachedCircleSprite);
             }
 

@@ -472,6 +472,8 @@ public class JadeiteRough : MonoBehaviour
         int order = _placement.sortingOrderStart;
         foreach (var item in _spawnedSprites)
         {
+            // A prefab without a SpriteRenderer records a null renderer and gets no order.
+            if (item.renderer == null) continue;
             // Orders are consecutive from sortingOrderStart: with a start of 1 and five sprites
             // they get 1 to 5, and later groups draw on top of earlier ones.
             item.renderer.sortingOrder = order;

@@ -14,6 +14,8 @@ public class JewelryDisplayGenerator : MonoBehaviour, IMessageUnit
     private Vector2 _displayAreaSize = new Vector2(6f, 4f);
     [SerializeField, Tooltip("逐个展示的间隔时间（秒）")]
     private float _spawnInterval = 0.5f;
+    [SerializeField, Tooltip("宝石之间的最小间距（世界单位）")]
+    private float _minSpacing = 1f;
 
     [Header("展示根节点")]
     [SerializeField, Tooltip("展示根节点（为空时使用自身）")]
@@ -128,9 +130,8 @@ public class JewelryDisplayGenerator : MonoBehaviour, IMessageUnit
             bool overlaps = false;
             foreach (var used in usedPositions)
             {
-                // Only exactly equal positions count as overlapping, so pieces placed close
-                // together can still overlap visually.
-                if (candidate == used)
+                // Pieces closer than _minSpacing count as overlapping.
+                if (Vector3.Distance(candidate, used) < _minSpacing)
                 {
                     overlaps = true;
                     break;

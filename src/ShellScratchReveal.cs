@@ -350,8 +350,8 @@ public class ShellScratchReveal : MonoBehaviour
         _uvScale = new Vector2(1f / b.size.x, 1f / b.size.y);
 
         // This is the world radius converted to texture pixels. Example: radius 0.3 on a sprite 3
-        // units wide with w = 300 gives 30 px.
-        _cachedPixelRadius = brushRadius / b.size.x * w;
+        // units wide with w = 300 at scale 1 gives 30 px.
+        _cachedPixelRadius = WorldToPixelSize(brushRadius);
         _cachedBrushRadius = brushRadius;
 
         // 预分配延迟上传缓冲区（按最大可能笔刷矩形估算）
@@ -392,7 +392,8 @@ public class ShellScratchReveal : MonoBehaviour
             if (pixels[i].a > validAlphaThreshold)
                 _totalScratchablePixels++;
 
-            _openedMap[i] = false;
+            // Pixels outside the scratchable total start as opened, so scratching never counts them.
+            _openedMap[i] = pixels[i].a <= validAlphaThreshold;
         }
     }
 
@@ -629,6 +630,8 @@ public class ShellScratchReveal : MonoBehaviour
             if (lockOnThreshold)
             {
                 scratchingEnabled = false;
+                // Input stops here, so the mouse-up that would stop the looping sound is never seen.
+                SingletonMono<AudioManager>.Instance.StopLoopingSfx();
             }
         }
 
@@ -722,6 +725,10 @@ public class ShellScratchReveal : MonoBehaviour
     [ContextMenu("重置石壳")]
     public void Reset()
     {
+        // Unity also calls Reset when the component is added in the editor, before Awake: there is
+        // no runtime state to reset then.
+        if (_spriteRenderer == null) return;
+
         CleanupRuntimeResources();
 
         _openedPixelCount = 0;
@@ -737,6 +744,8 @@ public class ShellScratchReveal : MonoBehaviour
         // Reset does not reapply preset windows or refresh the purchase price.
         // CleanupRuntimeResources sets the purchase price to 0, so StoneValue stays 0 until the
         // next generation.
+        // The renderer still shows the scratched runtime sprite, so the original one goes back first.
+        if (_originalSprite != null) _spriteRenderer.sprite = _originalSprite;
         InitializeFromSprite();
         BuildBlockStats();
     }
@@ -1060,9 +1069,9 @@ public class ShellScratchReveal : MonoBehaviour
                 }
                 else
                 {
-                    for (int yy = py; yy < yEnd && opened; yy++)
+                    for (int yy = py; yy < yEnd; yy++)
                     {
-                        for (int xx = px; xx < xEnd && opened; xx++)
+                        for (int xx = px; xx < xEnd; xx++)
                         {
                             int index = yy * texW + xx;
                             Color c = pixelCache[index];
@@ -1087,9 +1096,7 @@ public class ShellScratchReveal : MonoBehaviour
                                 }
                             }
 
-                            // A block is opened only if every pixel has reached about 0. The first
-                            // pixel still above 0.001 ends this block's loop, and the rest of the
-                            // block is left unscratched for this stamp.
+                            // A block is opened only if every pixel has reached about 0.
                             if (newAlpha > 0.001f) opened = false;
                         }
                     }
@@ -1269,9 +1276,8 @@ public class ShellScratchReveal : MonoBehaviour
     {
         if (!Mathf.Approximately(_cachedBrushRadius, brushRadius) && _texWidth > 0)
         {
-            // This matches the Start formula: multiplying by _uvScale.x is the same as dividing by
-            // the bounds width.
-            _cachedPixelRadius = brushRadius * _uvScale.x * _texWidth;
+            // Same formula as at initialisation: the world radius is divided by the scale first.
+            _cachedPixelRadius = WorldToPixelSize(brushRadius);
             _cachedBrushRadius = brushRadius;
         }
         return _cachedPixelRadius;
@@ -1319,8 +1325,8 @@ public class ShellScratchReveal : MonoBehaviour
         BlockStats stats = _blockStats[blockIdx];
 
         // Only one clarity coefficient applies, with priority bo > nuo > dou. A block with none of
-        // them still gets douCoeff, so a positive douCoeff gives every block a value.
-        float zhongShuiCoeff = (stats.boCount > 0) ? boCoeff : (stats.nuoCount > 0) ? nuoCoeff : douCoeff;
+        // them gets 0.
+        float zhongShuiCoeff = (stats.boCount > 0) ? boCoeff : (stats.nuoCount > 0) ? nuoCoeff : (stats.douCount > 0) ? douCoeff : 0f;
         float colorBase = 0f;
         if (stats.colorBandCount > 0)
         {

@@ -260,6 +260,8 @@ public class PublicCallsTests
         var pixels = tex.GetPixels();
         Assert.All(pixels, c => Assert.True(c.a == 1f && c.g >= c.r - 1e-4f && c.g >= c.b - 1e-4f));
         Assert.NotEqual(pixels[0], pixels[^1]);
+        var most = new GradientTextureGenerator.Config { minColorKeys = 8, maxColorKeys = 8 };
+        Assert.True(GradientTextureGenerator.GenerateRandomGradient(most).colorKeys.Length <= 8);
     }
 
     [Theory]

@@ -47,6 +47,15 @@ public class ShapeTests
         Assert.Empty(World.Find<JewelryDisplayGenerator>().GetComponentsInChildren<JadeJewelry>());
     }
 
+    [Fact]
+    public void AShapeOverNoLayersIsWorthNothing()
+    {
+        World.Load();
+        var shape = Object.Instantiate(ConfigManager.Instance.ShapePrefabs[0]);
+        shape.ComputeBlueprintValue();
+        Assert.Equal(0f, shape.BlueprintTotalValue);
+    }
+
     [Theory]
     [InlineData("Stone1", 0.9f, 0f, null, "套形区域超出石壳层范围")]
     [InlineData("Stone2", 0f, 0.3f, null, "套形范围内存在大裂")]

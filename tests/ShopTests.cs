@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -33,6 +34,22 @@ public class ShopTests
         Assert.Equal((coins + 120).ToString(), World.Text("CoinsText"));
         Assert.Equal("顾客:1/1", World.Text("CustomerVisitText"));
         Assert.Null(World.Find<JadeJewelry>());
+    }
+
+    [Fact]
+    public void CollectedPiecesAreDisplayedApart()
+    {
+        World.Load();
+        World.ToWorkshop();
+        for (int i = 0; i < 8; i++)
+            GameManager.Instance.AddPendingJewelry(new JewelryItemData { type = JadeJewelry.JewelryType.平安扣, displayName = "P" + i, sellPrice = 1f });
+        UnityEngine.Random.InitState(1);
+        World.Click("EndToday");
+        World.Seconds(5f);
+
+        var at = StandIn.FindAll<JadeJewelry>().Select(j => j.transform.position).ToArray();
+        Assert.Equal(8, at.Length);
+        Assert.All(at.SelectMany((a, i) => at.Skip(i + 1).Select(b => Vector3.Distance(a, b))), d => Assert.True(d >= 1f));
     }
 
     [Fact]

@@ -116,9 +116,30 @@ public class StoneRulesTests
         Assert.Equal(price, stone.PurchasePrice);
     }
 
+    [Fact]
+    public void ALayerPrefabWithoutARendererStillLetsTheStoneGenerateAndPriceItself()
+    {
+        Config();
+        var prefab = StandIn.CreatePrefab("Band");
+        StandIn.SetField(prefab.AddComponent<JadeLayout>(), "_layoutType", JadeLayoutType.ColorBand);
+        var config = ScriptableObject.CreateInstance<JadeiteRoughConfig>();
+        config.seedWaterGroup.enabled = config.crackGroup.enabled = false;
+        config.colorBandGroup.groupProbability = 1f;
+        config.colorBandGroup.prefabs = new[] { new WeightedSpriteEntry { prefab = prefab } };
+        var rough = Rough();
+        StandIn.SetField(rough, "_config", config);
+        bool generated = false;
+        rough.OnGenerated += () => generated = true;
+
+        World.Frames();
+        Assert.True(generated);
+        Assert.True(rough.GeneratedCount > 0 && rough.PurchasePrice > 0f);
+    }
+
     // ---- ShellScratchReveal on a 20x20 px (2x2 units) shell; one click stamps a 6x6 px square ----
 
-    static ShellScratchReveal Shell(float autoComplete, System.Action<Transform, Transform, Transform> fill = null)
+    static ShellScratchReveal Shell(float autoComplete, System.Action<Transform, Transform, Transform> fill = null,
+        System.Action<ShellScratchReveal> beforeStart = null)
     {
         Config(("_autoCompleteScratchRatio", autoComplete));
         var rough = Rough(fill);
@@ -127,6 +148,7 @@ public class StoneRulesTests
         var shell = shellGo.AddComponent<ShellScratchReveal>();
         StandIn.SetField(shell, "_jadeiteRough", rough);
         shell.brushTexture = Scenes.BlankSprite("Brush", 4, 4).texture;
+        beforeStart?.Invoke(shell);
         World.Frames();
         shell.SetScratchingEnabled(true);
         return shell;
@@ -171,6 +193,54 @@ public class StoneRulesTests
     }
 
     [Fact]
+    public void HalfStrengthStampsWearDownWholeBlocksAndFaintEdgePixelsStayOutOfTheRatio()
+    {
+        var shell = Shell(0f);
+        shell.SetBlockSize(2);
+        shell.brushStrength = 0.5f;
+        Stamp(0f, 0f);
+        Stamp(0f, 0f);
+        float opened = shell.OpenedRatio;
+        shell.brushStrength = 1f;
+        Stamp(0f, 0f);
+        Assert.Equal(opened, shell.OpenedRatio);
+
+        // the left half of the shell is below validAlphaThreshold: a brush over everything opens exactly the right half
+        shell = Shell(0f, beforeStart: s =>
+        {
+            var tex = s.GetComponent<SpriteRenderer>().sprite.texture;
+            for (int y = 0; y < 20; y++)
+                for (int x = 0; x < 10; x++) tex.SetPixel(x, y, new Color(1f, 1f, 1f, 0.05f));
+        });
+        shell.brushRadius = 2f;
+        Stamp(0f, 0f);
+        Assert.Equal((200, 1f), (shell.TotalScratchablePixels, shell.OpenedRatio));
+    }
+
+    [Fact]
+    public void TheBrushCoversItsWorldRadiusOnAScaledStone()
+    {
+        var shell = Shell(0f, beforeStart: s => s.transform.parent.localScale = new Vector3(2f, 2f, 1f));
+        Stamp(0f, 0f);
+        Assert.Equal(9f / 400f, shell.OpenedRatio, 4);
+    }
+
+    [Fact]
+    public void ResetRestoresTheUnscratchedShellAndDoesNothingBeforeAwake()
+    {
+        var shell = Shell(0f);
+        Stamp(0f, 0f);
+        shell.Reset();
+        World.Frames();
+        Assert.Equal((0f, 400), (shell.OpenedRatio, shell.TotalScratchablePixels));
+        Assert.All(shell.RuntimeTexture.GetPixels(), c => Assert.Equal(1f, c.a));
+
+        var inactive = new GameObject("Shell", typeof(SpriteRenderer));
+        inactive.SetActive(false);
+        inactive.AddComponent<ShellScratchReveal>().Reset();
+    }
+
+    [Fact]
     public void ACrackPointSpanningManyBlocksCountsOnceAcrossStamps()
     {
         var shell = Shell(0f, (seed, band, crack) =>
@@ -189,12 +259,12 @@ public class StoneRulesTests
     }
 
     // value = ((1 - r) * price * risk + r * revealed) * crack, risk = (revealed / blocks / 2) * (2 - r);
-    // one stamp opens 36 blocks (r = 0.09) worth 2 each (dou 1 + 1), or 11 (bo 10 + 1) where a Bo point lies.
+    // one stamp opens 36 blocks (r = 0.09): the 16 where a Bo point lies are worth 11 (bo 10 + 1), the rest 0 (no risk term then).
     [Theory]
     [InlineData("", 0, 1f, 0f)]
-    [InlineData("", 1, 0.91f * 1.91f, 0.09f * 72f)]
-    [InlineData("small", 1, 0.91f * 1.91f * 0.98f, 0.09f * 72f * 0.98f)]
-    [InlineData("bo", 1, 0.91f * 3f * 1.91f, 0.09f * 216f)]
+    [InlineData("", 1, 0.91f, 0f)]
+    [InlineData("small", 1, 0.91f * 0.98f, 0f)]
+    [InlineData("bo", 1, 0.91f * 176f / 72f * 1.91f, 0.09f * 176f)]
     public void StoneValueBlendsThePriceByRiskWithTheRevealedValueAndCracks(string layer, int stamps, float perPrice, float constant)
     {
         var shell = Shell(0f, (seed, band, crack) =>
@@ -230,7 +300,7 @@ public class StoneRulesTests
     }
 
     [Theory]
-    [InlineData(0, "0.65 0.66 0.67 0.68", "1110")]
+    [InlineData(0, "0.65 0.66 0.67 0.68", "1000")]
     [InlineData(2, "0.25 0.45 0.65", "110")]
     [InlineData(0, "0.25- 0.3 0.45", "001")]
     public void BidsComeFromTheHighestNewCheckpointWithinThePerStoneLimit(int maxOffers, string ratios, string offers)
@@ -271,6 +341,26 @@ public class StoneRulesTests
     {
         Collect(pieces);
         Assert.Equal(total, World.Find<CustomerVisitManager>().DisplayTotalToday);
+    }
+
+    [Fact]
+    public void ADayEndingUnderAnOpenOfferDropsItAndLaterCustomersStillCome()
+    {
+        Collect(1, interval: 0.25f);
+        World.Click("EndToday");
+        World.Frames(3);
+        World.Click("Complete");
+        World.Click("SwitchShop");
+        World.Seconds(1.5f);
+        Assert.True(World.HasButton("Confirm"));
+
+        World.Key(KeyCode.A);
+        World.Click("Cancel");
+        World.Seconds(1.5f);
+        World.Click("Complete");
+        World.Click("SwitchShop");
+        World.Seconds(1.5f);
+        Assert.True(World.HasButton("Confirm"));
     }
 
     [Fact]

@@ -59,6 +59,21 @@ public class WorkshopTests
     }
 
     [Fact]
+    public void AnAnalyzerAddedAfterGenerationMarksPointsThatOutliveAnotherStone()
+    {
+        var stone = FocusMiddleStone(0f);
+        UnityEngine.Object.Destroy(stone.GetComponent<JadeWindowAnalyzer>());
+        stone.gameObject.AddComponent<JadeWindowAnalyzer>();
+        World.Frames();
+        foreach (float y in new[] { -0.6f, 0f, 0.6f }) ScratchRow(stone, y);
+        Assert.True(Markers(stone) > 0);
+
+        UnityEngine.Object.Destroy(World.Find<JadeiteRough>("Stone1").gameObject);
+        World.Frames(2);
+        Assert.All(stone.GetComponentsInChildren<SpriteRenderer>().Where(r => r.name.StartsWith("ValuePoint_")), r => Assert.True(r.sprite != null));
+    }
+
+    [Fact]
     public void CollectorOfferDeclinedResumesScratchingAndAcceptedSellsTheStone()
     {
         var stone = FocusMiddleStone(1f);
@@ -105,6 +120,14 @@ public class WorkshopTests
         Assert.Contains("Machine_Working_LP", Playing());
         World.Button(0, false);
         Assert.DoesNotContain("Machine_Working_LP", Playing());
+
+        var shell = stone.GetComponentInChildren<ShellScratchReveal>();
+        World.Button(0, true);
+        shell.lockOnThreshold = true;
+        shell.SetThresholdTarget(shell.OpenedRatio + 0.001f);
+        World.Mouse(World.OnScreen(stone.transform.position + new Vector3(0.5f, 0f, 0f)));
+        Assert.DoesNotContain("Machine_Working_LP", Playing());
+        World.Button(0, false);
 
         World.Key(KeyCode.Escape);
         DataManager.Instance.SpendCoins(DataManager.Instance.Coins - 100);
