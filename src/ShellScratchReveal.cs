@@ -5,7 +5,7 @@ using UnityEngine.Pool;
 using Random = UnityEngine.Random;
 
 /// <summary>
-/// 基于动态纹理修改的石壳开窗系统（方案3）。
+/// 基于动态纹理修改的石壳开窗系统。
 ///
 /// 每帧更新流程（鼠标拖动时）：
 ///   世界坐标 → UV坐标 → 像素坐标 → 圆形笔刷区域
