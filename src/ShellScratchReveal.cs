@@ -436,10 +436,10 @@ public class ShellScratchReveal : MonoBehaviour
 
         if (_jadeiteRough == null) return;
 
-        _jadeiteRough.GetGroupRoots(out Transform leftRoot, out Transform rightRoot, out Transform shellRoot);
-        ProcessGroupValuePoints(leftRoot);
-        ProcessGroupValuePoints(rightRoot);
-        ProcessGroupValuePoints(shellRoot);
+        _jadeiteRough.GetGroupRoots(out Transform seedWaterRoot, out Transform colorBandRoot, out Transform crackRoot);
+        ProcessGroupValuePoints(seedWaterRoot);
+        ProcessGroupValuePoints(colorBandRoot);
+        ProcessGroupValuePoints(crackRoot);
         ComputeAllBlockValues();
     }
 
@@ -956,13 +956,13 @@ public class ShellScratchReveal : MonoBehaviour
         int cy = Mathf.RoundToInt(pixelUV.y);
         // This is the brush diameter in pixels. Both axes use the same x-derived radius, so the
         // texture is assumed to have square pixels in world space.
-        int pr = Mathf.RoundToInt(pixelRadius * 2f);
-        int qr = Mathf.RoundToInt(pixelRadius * 2f);
+        int diameterX = Mathf.RoundToInt(pixelRadius * 2f);
+        int diameterY = Mathf.RoundToInt(pixelRadius * 2f);
 
-        int xMin = cx - pr / 2;
-        int yMin = cy - qr / 2;
-        int xMax = xMin + pr;
-        int yMax = yMin + qr;
+        int xMin = cx - diameterX / 2;
+        int yMin = cy - diameterY / 2;
+        int xMax = xMin + diameterX;
+        int yMax = yMin + diameterY;
 
         int x0 = Mathf.Max(0, xMin);
         int y0 = Mathf.Max(0, yMin);
@@ -984,8 +984,8 @@ public class ShellScratchReveal : MonoBehaviour
 
         bool anyChanged = false;
         bool anyBlockOpened = false;
-        float invPr = 1f / pr;
-        float invQr = 1f / qr;
+        float invDiameterX = 1f / diameterX;
+        float invDiameterY = 1f / diameterY;
         int maxX = _cachedBrushW - 1;
         int maxY = _cachedBrushH - 1;
 
@@ -1001,7 +1001,7 @@ public class ShellScratchReveal : MonoBehaviour
             // The brush is sampled once per block, at the block centre. A whole block gets one
             // strength, and the result looks blocky when blockSize > 1.
             float ddy = (py + yEnd) * 0.5f - cy;
-            float relY = ddy * invQr + 0.5f;
+            float relY = ddy * invDiameterY + 0.5f;
             if (relY < 0f || relY > 1f) continue;
 
             int v = Mathf.Clamp(Mathf.RoundToInt(relY * maxY), 0, maxY);
@@ -1017,7 +1017,7 @@ public class ShellScratchReveal : MonoBehaviour
                 int xEnd = Mathf.Min(px + bs, x1);
 
                 float ddx = (px + xEnd) * 0.5f - cx;
-                float relX = ddx * invPr + 0.5f;
+                float relX = ddx * invDiameterX + 0.5f;
                 if (relX < 0f || relX > 1f) continue;
 
                 float brushAlpha;
@@ -1788,10 +1788,10 @@ public class ShellScratchReveal : MonoBehaviour
             if (maxBranchDepth > 0 && step > steps / 4 && Random.value < branchChance)
             {
                 float branchAngle = angle + Random.Range(0.5f, 1.2f) * (Random.value > 0.5f ? 1f : -1f);
-                float stepsRemaining = 1f - t;
+                float remainingFraction = 1f - t;
                 // A branch is 25–50% of the length left on its parent. At t = 0.5 on a 40 px
                 // crack, a branch is 5–10 px long.
-                float branchLen = lengthPx * stepsRemaining * Random.Range(0.25f, 0.5f);
+                float branchLen = lengthPx * remainingFraction * Random.Range(0.25f, 0.5f);
                 anyChanged |= CarveCrackPath(pos, branchLen, widthPx * 0.65f, branchAngle,
                     wander * 0.8f, roughness, branchChance * 0.4f, noiseSeed + step * 3.7f,
                     maxBranchDepth - 1, texW, texH);
