@@ -1378,7 +1378,7 @@ public class ShellScratchReveal : MonoBehaviour
         float divisor = config != null ? config.RiskAvgDivisor : 2f;
         float areaBase = config != null ? config.RiskAreaBase : 2f;
 
-        float averageRevealed = _totalRevealedValue / (float)_fullyOpenedBlockCount;
+        float averageRevealed = _totalRevealedValue / _fullyOpenedBlockCount;
         float openedRatio = OpenedRatio;
         // Example: value 30 over 5 blocks gives an average of 6. With a divisor of 2 and an area
         // base of 2 at 40% open, the result is 3 × 1.6 = 4.8. This stays positive while
