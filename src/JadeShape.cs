@@ -675,11 +675,11 @@ public class JadeShape : MonoBehaviour
         var bounds = sprite.bounds;
 
         // 首个采样点的偏移量：diameter / 2
-        float step = diameter * 0.5f;
+        float firstOffset = diameter * 0.5f;
 
-        // 首个采样点（左下角）：+step 偏移确保不紧贴边界
-        float firstX = bounds.min.x + step;
-        float firstY = bounds.min.y + step;
+        // 首个采样点（左下角）：+firstOffset 偏移确保不紧贴边界
+        float firstX = bounds.min.x + firstOffset;
+        float firstY = bounds.min.y + firstOffset;
 
         // 每个采样点的半径固定为 diameter/2，采样间距为 diameter。
         float radius = diameter * 0.5f;
@@ -778,9 +778,9 @@ public class JadeShape : MonoBehaviour
         // which sample points land in which cell and can change the total.
         for (float cx = bounds.min.x; cx < bounds.max.x; cx += regionSize)
         {
-            for (float cz = bounds.min.y; cz < bounds.max.y; cz += regionSize)
+            for (float cy = bounds.min.y; cy < bounds.max.y; cy += regionSize)
             {
-                Vector2 worldCenter = new Vector2(cx + half, cz + half);
+                Vector2 worldCenter = new Vector2(cx + half, cy + half);
 
                 // 仅处理碰撞体范围内的区域
                 if (!shapeCollider.OverlapPoint(worldCenter))
@@ -788,7 +788,7 @@ public class JadeShape : MonoBehaviour
 
                 // 区域边界
                 float minX = cx, maxX = cx + regionSize;
-                float minY = cz, maxY = cz + regionSize;
+                float minY = cy, maxY = cy + regionSize;
 
                 var stats = new ShapeRegionStats
                 {
