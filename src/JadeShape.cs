@@ -696,7 +696,7 @@ public class JadeShape : MonoBehaviour
                 if (px >= 0 && px < width && py >= 0 && py < height)
                 {
                     var pixel = pixels[py * width + px];
-                    if (pixel.a >= 0.5f)
+                    if (pixel.a >= ALPHA_THRESHOLD)
                         points.Add(new Vector2(localX, localY));
                 }
             }
