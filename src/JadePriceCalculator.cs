@@ -107,18 +107,18 @@ public static class JadePriceCalculator
         }
 
         jadeiteRough.GetGroupRoots(
-            out Transform colorContainer, out Transform crackContainer, out Transform shellContainer);
+            out Transform seedWaterRoot, out Transform colorBandRoot, out Transform crackRoot);
 
         float qualityBonus = 0f;
 
         // 玻和糯增加bonus
-        if (colorContainer != null)
+        if (seedWaterRoot != null)
         {
             // Only Bo and Nuo seed water add value here; other grades in this container add
             // nothing.
-            for (int i = 0; i < colorContainer.childCount; i++)
+            for (int i = 0; i < seedWaterRoot.childCount; i++)
             {
-                JadeLayout layout = colorContainer.GetChild(i).GetComponent<JadeLayout>();
+                JadeLayout layout = seedWaterRoot.GetChild(i).GetComponent<JadeLayout>();
                 if (layout == null) continue;
 
                 switch (layout.ZhongShui)
@@ -134,23 +134,23 @@ public static class JadePriceCalculator
         }
 
         // 彩带乘以0.1增加bonus
-        if (crackContainer != null)
+        if (colorBandRoot != null)
         {
             // Each JadeLayout child of this container counts as one colour band, regardless of its
             // layout type.
-            for (int i = 0; i < crackContainer.childCount; i++)
+            for (int i = 0; i < colorBandRoot.childCount; i++)
             {
-                JadeLayout layout = crackContainer.GetChild(i).GetComponent<JadeLayout>();
+                JadeLayout layout = colorBandRoot.GetChild(i).GetComponent<JadeLayout>();
                 if (layout != null) qualityBonus += ColorBandWeight;
             }
         }
 
         // 裂缝减少bonus
-        if (shellContainer != null)
+        if (crackRoot != null)
         {
-            for (int i = 0; i < shellContainer.childCount; i++)
+            for (int i = 0; i < crackRoot.childCount; i++)
             {
-                ShellCrack crack = shellContainer.GetChild(i).GetComponent<ShellCrack>();
+                ShellCrack crack = crackRoot.GetChild(i).GetComponent<ShellCrack>();
                 // Each shell crack lowers the bonus, so many cracks can make it negative.
                 if (crack != null) qualityBonus += ShellCrackWeight;
             }

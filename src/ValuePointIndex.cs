@@ -43,10 +43,10 @@ public class ValuePointIndex
         _grid.Clear();
         _allEntries.Clear();
 
-        rough.GetGroupRoots(out var small, out var medium, out var large);
-        CollectGroup(small);
-        CollectGroup(medium);
-        CollectGroup(large);
+        rough.GetGroupRoots(out var seedWater, out var colorBand, out var crack);
+        CollectGroup(seedWater);
+        CollectGroup(colorBand);
+        CollectGroup(crack);
     }
 
     private void CollectGroup(Transform root)
