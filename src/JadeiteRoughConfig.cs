@@ -307,14 +307,14 @@ public class SeedWaterGroupConfig
             }
         }
         subTypeName = selected.typeName;
-        float pt = 0f;
-        foreach (var e in selected.prefabs) pt += e.weight;
-        float pr = UnityEngine.Random.Range(0f, pt);
-        float pc = 0f;
+        float prefabTotalWeight = 0f;
+        foreach (var e in selected.prefabs) prefabTotalWeight += e.weight;
+        float prefabRoll = UnityEngine.Random.Range(0f, prefabTotalWeight);
+        float prefabCumulative = 0f;
         foreach (var e in selected.prefabs)
         {
-            pc += e.weight;
-            if (pr <= pc) return e.prefab;
+            prefabCumulative += e.weight;
+            if (prefabRoll <= prefabCumulative) return e.prefab;
         }
         return selected.prefabs[selected.prefabs.Length - 1].prefab;
     }
