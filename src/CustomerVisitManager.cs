@@ -133,8 +133,8 @@ public class CustomerVisitManager : MonoBehaviour, IMessageUnit, IMessageHandler
         if (config == null || _generatedToday >= config.DailyVisitCount)
             return;
 
-        var bought = GameManager.Instance.CollectedJewelry;
-        if (bought == null || bought.Count == 0)
+        var collected = GameManager.Instance.CollectedJewelry;
+        if (collected == null || collected.Count == 0)
             return;
 
         _nextVisitTimer -= Time.deltaTime;
@@ -149,11 +149,11 @@ public class CustomerVisitManager : MonoBehaviour, IMessageUnit, IMessageHandler
         _generatedToday++;
         _nextVisitTimer = GetRandomInterval();
 
-        var bought = GameManager.Instance.CollectedJewelry;
+        var collected = GameManager.Instance.CollectedJewelry;
         // Any collected piece can be picked, including one already in the queue, so the same item
         // may be offered for more than once.
-        var index = Random.Range(0, bought.Count);
-        var item = bought[index];
+        var index = Random.Range(0, collected.Count);
+        var item = collected[index];
         var price = Mathf.RoundToInt(item.sellPrice);
         // Only the first customer to join an empty queue triggers the arrival message and the talk
         // sound; later arrivals wait in the queue silently.
