@@ -94,11 +94,11 @@ public class GameManager : SingletonMono<GameManager>, IMessageUnit, IMessageHan
 
         // The flow is round 1 to 2 to 3, then the day ends. Moving from round 2 goes through
         // StartProcessingRound so the camera switches to the work scene.
-        if (_currentRound == 3)
+        if (CurrentRoundType == RoundType.ProcessStones)
         {
             EndDayInternal();
         }
-        else if (_currentRound == 2)
+        else if (CurrentRoundType == RoundType.BuyStones)
         {
             StartProcessingRound();
         }
@@ -119,7 +119,7 @@ public class GameManager : SingletonMono<GameManager>, IMessageUnit, IMessageHan
 
     public void StartProcessingRound()
     {
-        if (_currentRound != 2)
+        if (CurrentRoundType != RoundType.BuyStones)
         {
             Debug.LogWarning("[GameManager] 当前回合不是 BuyStones (Round 2)，无法进入加工");
             return;

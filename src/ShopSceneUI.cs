@@ -53,7 +53,7 @@ public class ShopSceneUI : MonoBehaviour, IMessageUnit
         if (message is RoundChangedMessage roundMsg)
         {
             // Round 3 is the free phase; the flag must be set before ApplyRoundState reads it.
-            if (roundMsg.newRound == 3)
+            if (roundMsg.roundType == RoundType.ProcessStones)
             {
                 _isFreePhase = true;
                 if (_customerVisitPanel != null)
