@@ -45,7 +45,7 @@ public class ShopSceneUI : MonoBehaviour, IMessageUnit
 
     public void OnCompleteClicked()
     {
-        (SingletonMono<GameManager>.Instance).StartProcessingRound();
+        SingletonMono<GameManager>.Instance.StartProcessingRound();
     }
 
     public bool HandleMessage(IMessage message)

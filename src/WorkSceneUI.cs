@@ -38,7 +38,7 @@ public class WorkSceneUI : MonoBehaviour, IMessageUnit
 
     public void OnEndTodayClicked()
     {
-        (SingletonMono<GameManager>.Instance).FinishProcessingAndReturn();
+        SingletonMono<GameManager>.Instance.FinishProcessingAndReturn();
     }
 
     private void RefreshCoinDisplay(int coins)
